@@ -55,7 +55,7 @@ internal static class Program {
 
         // The elevated copy gets the same silent flag and does the actual work; this instance
         // always returns without uninstalling. Declining the elevation prompt makes Process.Start
-        // throw, which leads to the warning.
+        // throw, which leads to the warning (not in a silent run) and exit code 1.
         if (NeedsAdmin(installDir) && !IsElevated()) {
             try {
                 ProcessStartInfo psi = new ProcessStartInfo();
@@ -65,7 +65,10 @@ internal static class Program {
                 psi.Verb = "runas";
                 Process.Start(psi);
             } catch {
-                MessageBox.Show("Kaldirmak icin yonetici izni gerekli.", "StepSync Kaldir", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                if (!silent) {
+                    MessageBox.Show("Kaldirmak icin yonetici izni gerekli.", "StepSync Kaldir", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                }
+                Environment.Exit(1);
             }
             return;
         }
